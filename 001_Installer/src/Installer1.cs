@@ -13,7 +13,6 @@ using System.Threading;
 using Microsoft.Win32;
 
 using BriveriaWin32API;
-using BriveriaWin32API.ASUSAPI;
 
 namespace Installer
 {
@@ -148,7 +147,7 @@ namespace Installer
                 // Short wait after the driver is removed before the data folder is deleted.
                 Thread.Sleep(500);
 
-                string str = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\ASUS\ROGGamingCenter";
+                string str = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\BRIVERIA\ROGGamingCenter";
                 if (Directory.Exists(str))
                 {
                     Directory.Delete(str, true);
