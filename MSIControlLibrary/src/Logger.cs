@@ -9,7 +9,7 @@ namespace BriveriaWin32API.Logger
     }
 
     /// <summary>
-    /// Appends one line a message to fileName.log in the given folder while a flag is enabled.
+    /// Appends one line per message to fileName.log in the given folder while a flag is enabled.
     /// </summary>
     public static class Logger
     {
