@@ -87,7 +87,7 @@ namespace GamingCenterSetup
                 if (CheckingSecurity() == false)
                 {
                     MessageBox.Show("Package does not match intended download. Please download again.", "ROG Gaming Center");
-                    Environment.Exit((int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT);
+                    Environment.Exit((int)ROGGC_RESULT.ROGGC_RESULT_FAILURE);
                 }
 
                 int Resutl = -1;
@@ -157,10 +157,10 @@ namespace GamingCenterSetup
                         CheckROGGamingCenterCoreIsExist();
                     }
                     
-                    InstallFlowProcess(VendorID, CommandLine, path);
+                    Resutl = InstallFlowProcess(VendorID, CommandLine, path);
                 }
 
-                Environment.Exit((int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT);
+                Environment.Exit((Resutl == 0 || Resutl == (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT) ? (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT : Resutl);
             }
 
             Logger.log_info("End -  ", "App", MethodBase.GetCurrentMethod().Name);
@@ -173,12 +173,12 @@ namespace GamingCenterSetup
             try
             {
                 //Create new key
-                RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
-
+                using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
                 //Open the sourceKey we are copying from
-                RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
-
-                RecurseCopyKey(sourceKey, destinationKey);
+                using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+                {
+                    RecurseCopyKey(sourceKey, destinationKey);
+                }
 
             }
             catch (Exception ex)
@@ -196,7 +196,7 @@ namespace GamingCenterSetup
                 //copy all the values
                 foreach (string valueName in sourceKey.GetValueNames())
                 {
-                    object objValue = (object)sourceKey.GetValue(valueName);
+                    object objValue = (object)sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
@@ -206,10 +206,12 @@ namespace GamingCenterSetup
                 //Call myself 
                 foreach (string sourceSubKeyName in sourceKey.GetSubKeyNames())
                 {
-                    RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
-                    RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-                    //Copy all the keys that are inside this one
-                    RecurseCopyKey(sourceSubKey, destSubKey);
+                    using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName))
+                    using (RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName))
+                    {
+                        //Copy all the keys that are inside this one
+                        RecurseCopyKey(sourceSubKey, destSubKey);
+                    }
                 }
             }
             catch (Exception ex)
@@ -267,7 +269,7 @@ namespace GamingCenterSetup
             Logger.log_info("End - " + bExit.ToString(), "CheckROGGamingCenterCoreIsExist", MethodBase.GetCurrentMethod().Name);
         }
 
-        public static void InstallFlowProcess(Int32 VendorID, uint CommandLine, string path)
+        public static Int32 InstallFlowProcess(Int32 VendorID, uint CommandLine, string path)
         {
             Int32 Result = -1;
 
@@ -327,13 +329,14 @@ namespace GamingCenterSetup
                     }
                     else
                     {
-                        Result = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine | MSIControlHelper.QUIET);
-                        Logger.log_info("The result of  UninstallCPUVendorPackageProcess - " + Result, "InstallFlowProcess", MethodBase.GetCurrentMethod().Name);
+                        Int32 UninstallResult = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine | MSIControlHelper.QUIET);
+                        Logger.log_info("The result of  UninstallCPUVendorPackageProcess - " + UninstallResult, "InstallFlowProcess", MethodBase.GetCurrentMethod().Name);
                     }
                 }
             }
 
             Logger.log_info("End - ", "App", MethodBase.GetCurrentMethod().Name);
+            return Result;
         }
 
         private static IEnumerable<string> EnumerateFiles(string path, bool recursive, params string[] extensions)

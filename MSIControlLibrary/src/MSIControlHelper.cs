@@ -10,6 +10,7 @@ namespace BriveriaWin32API.MSIControlLibrary
 {
     public enum ROGGC_RESULT
     {
+        ROGGC_RESULT_FAILURE = 1603,
         ROGGC_RESULT_SUCCESS_REBOOT = 3010
     }
 
