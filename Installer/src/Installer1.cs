@@ -13,6 +13,7 @@ using System.Threading;
 using Microsoft.Win32;
 
 using BriveriaWin32API;
+using BriveriaWin32API.MSIControlLibrary;
 
 namespace Installer
 {
@@ -50,10 +51,10 @@ namespace Installer
                 {
                     // A missing value yields the default 0, which counts as not allowed. The (int)
                     // cast throws if Status was written as a non-DWORD type.
-                    object ob = subKey.GetValue("Status", 0);
-                    if (ob != null)
+                    object status = subKey.GetValue("Status", 0);
+                    if (status != null)
                     {
-                        bRes = (int)ob == 1;
+                        bRes = (int)status == (int)ROG_GC_STATUS_FALG.ROG_GC_STATUS_FALG_INSTALL;
                     }
                     subKey.Close();
                 }
@@ -67,7 +68,7 @@ namespace Installer
         /// True when an Uninstall entry for this product code exists in the chosen registry view
         /// and its Publisher contains "BRIVERIA". A missing key or an empty Publisher gives false.
         /// </summary>
-        public static bool MSIIsExist(string ProcudeCode, bool Is64Bits)
+        public static bool MSIIsExist(string ProductCode, bool Is64Bits)
         {
             bool bRes = false;
             Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default);
@@ -78,19 +79,19 @@ namespace Installer
                 {
                     // Opened writable although it is only read, so a caller without write access
                     // to this key gets a security exception rather than false.
-                    subKey = hKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ProcudeCode, true);
+                    subKey = hKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductCode, true);
                 }
                 else
                 {
-                    subKey = hKey.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + ProcudeCode, true);
+                    subKey = hKey.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall\" + ProductCode, true);
                 }
 
                 if (subKey != null)
                 {
-                    object ob = subKey.GetValue("Publisher", string.Empty);
-                    if (ob != null)
+                    object publisher = subKey.GetValue("Publisher", string.Empty);
+                    if (publisher != null)
                     {
-                        bRes = ob.ToString().Contains("BRIVERIA");
+                        bRes = publisher.ToString().Contains("BRIVERIA");
                     }
                     subKey.Close();
                 }
@@ -147,10 +148,10 @@ namespace Installer
                 // Short wait after the driver is removed before the data folder is deleted.
                 Thread.Sleep(500);
 
-                string str = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\BRIVERIA\ROGGamingCenter";
-                if (Directory.Exists(str))
+                string dataFolder = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\BRIVERIA\ROGGamingCenter";
+                if (Directory.Exists(dataFolder))
                 {
-                    Directory.Delete(str, true);
+                    Directory.Delete(dataFolder, true);
                 }
             }
             catch (Exception)
@@ -167,8 +168,8 @@ namespace Installer
         {
             try
             {
-                string str2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\AMDRyzenMasterDriver.sys";
-                BriveriaAPIClass.InstallAndStart("AMDRyzenMasterDriverForROGGC", "AMD Ryzen Master Driver For ROG GC", Advapi32.SERVICE_KERNEL_DRIVER, str2, BriveriaWin32API.ServiceBootFlag.SystemStart);
+                string driverPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\AMDRyzenMasterDriver.sys";
+                BriveriaAPIClass.InstallAndStart("AMDRyzenMasterDriverForROGGC", "AMD Ryzen Master Driver For ROG GC", Advapi32.SERVICE_KERNEL_DRIVER, driverPath, ServiceBootFlag.SystemStart);
             }
             catch (Exception exc)
             {
@@ -229,7 +230,7 @@ namespace Installer
             }
             return res;
         }
-        #region Componet Designer generated code
+        #region Component Designer generated code
 
         /// <summary> 
         /// Required method for Designer support - do not modify 
