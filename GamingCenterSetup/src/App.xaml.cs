@@ -60,7 +60,7 @@ namespace GamingCenterSetup
         /* Ensure that only one instance runs at a time */
         static App()
         {
-            string exepath = GetExePath(""); ;
+            string exepath = GetExePath("");
 
             if (string.IsNullOrEmpty(exepath))
             {
@@ -90,7 +90,7 @@ namespace GamingCenterSetup
                     Environment.Exit((int)ROGGC_RESULT.ROGGC_RESULT_FAILURE);
                 }
 
-                int Resutl = -1;
+                int Result = -1;
                 Boolean bl = false;
 
                 path = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + "\\";
@@ -109,15 +109,15 @@ namespace GamingCenterSetup
                     bl = MSIControlHelper.SetROGGCStatusFlag((int)ROG_GC_STATUS_FALG.ROG_GC_STATUS_FALG_UNINSTALL);
                     Logger.log_info("ROG Status Flag -  " + bl.ToString(), "App", MethodBase.GetCurrentMethod().Name);
 
-                    Resutl = 0;
+                    Result = 0;
                     // Uninstall
 
                     if ((CommandLine & MSIControlHelper.NON_ROG_GAMINCENTER_CENTER) == MSIControlHelper.NON_ROG_GAMINCENTER_CENTER)
                     {
                         Logger.log_info("COMMAND Line - NON_ROG_GAMINCENTER_CENTER", "App", MethodBase.GetCurrentMethod().Name);
 
-                        Resutl = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine);
-                        Logger.log_info("Uninstall Result  - " + Resutl.ToString(), "App", MethodBase.GetCurrentMethod().Name);
+                        Result = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine);
+                        Logger.log_info("Uninstall Result  - " + Result.ToString(), "App", MethodBase.GetCurrentMethod().Name);
                     }
                     else
                     {
@@ -133,15 +133,15 @@ namespace GamingCenterSetup
                         // Uninstall Gaming Center MSI
                         if (MSIControlHelper.MSIIsExist("{CC182DBF-FC67-4F79-9930-6A2682E60BDD}", RegistryView.Registry64))
                         {
-                            Resutl = MSIControlHelper.UninstallMSI("{CC182DBF-FC67-4F79-9930-6A2682E60BDD}", argument, true);
-                            Logger.log_info("The uninstall result of ROG Gaming Center - " + Resutl, "App", MethodBase.GetCurrentMethod().Name);
+                            Result = MSIControlHelper.UninstallMSI("{CC182DBF-FC67-4F79-9930-6A2682E60BDD}", argument, true);
+                            Logger.log_info("The uninstall result of ROG Gaming Center - " + Result, "App", MethodBase.GetCurrentMethod().Name);
                         }
 
                         // Uninstall CPU vendor 
                         if (MSIControlHelper.MSIIsExist("{CC182DBF-FC67-4F79-9930-6A2682E60BDD}", RegistryView.Registry64) == false)
                         {
-                            Resutl = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine);
-                            Logger.log_info("The result of UninstallCPUVendorPackageProcess - " + Resutl, "App", MethodBase.GetCurrentMethod().Name);
+                            Result = MSIControlHelper.UninstallCPUVendorPackageProcess(CommandLine);
+                            Logger.log_info("The result of UninstallCPUVendorPackageProcess - " + Result, "App", MethodBase.GetCurrentMethod().Name);
                         }
                     }
 
@@ -157,10 +157,10 @@ namespace GamingCenterSetup
                         CheckROGGamingCenterCoreIsExist();
                     }
                     
-                    Resutl = InstallFlowProcess(VendorID, CommandLine, path);
+                    Result = InstallFlowProcess(VendorID, CommandLine, path);
                 }
 
-                Environment.Exit((Resutl == 0 || Resutl == (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT) ? (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT : Resutl);
+                Environment.Exit((Result == 0 || Result == (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT) ? (int)ROGGC_RESULT.ROGGC_RESULT_SUCCESS_REBOOT : Result);
             }
 
             Logger.log_info("End -  ", "App", MethodBase.GetCurrentMethod().Name);
@@ -196,7 +196,7 @@ namespace GamingCenterSetup
                 //copy all the values
                 foreach (string valueName in sourceKey.GetValueNames())
                 {
-                    object objValue = (object)sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+                    object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                     RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
                     destinationKey.SetValue(valueName, objValue, valKind);
                 }
@@ -225,48 +225,47 @@ namespace GamingCenterSetup
         {
             Logger.log_info("Being - ", "CheckROGGamingCenterCoreIsExist", MethodBase.GetCurrentMethod().Name);
 
-            Boolean bExit = false;
+            Boolean bExist = false;
 
-            RegistryKey remoteKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
-            if (remoteKey != null)
+            RegistryKey classesRootKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
+            if (classesRootKey != null)
             {
                 Logger.log_info("Open LocalMachine Success ", "CheckROGGamingCenterCoreIsExist", MethodBase.GetCurrentMethod().Name);
 
-                RegistryKey regTestForAssort = remoteKey.OpenSubKey("Installer\\Products\\BD683D90B42318E4D812A51F34E36D00", false);
-                if (regTestForAssort != null)
+                RegistryKey productKey = classesRootKey.OpenSubKey("Installer\\Products\\BD683D90B42318E4D812A51F34E36D00", false);
+                if (productKey != null)
                 {
-                    Object obj = (Object)regTestForAssort.GetValue("ProductName");
-                    if (obj != null && obj.ToString() == "ROG Gaming Center Core")
+                    Object productName = productKey.GetValue("ProductName");
+                    if (productName != null && productName.ToString() == "ROG Gaming Center Core")
                     {
-                        bExit = true;
+                        bExist = true;
                     }
 
-                    regTestForAssort.Close();
-                    regTestForAssort = null;
+                    productKey.Close();
                 }
 
-                remoteKey.Close();
+                classesRootKey.Close();
             }
 
-            if (bExit)
+            if (bExist)
             {
-                RegistryKey localmachineKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
-                if (localmachineKey != null)
+                RegistryKey rootKey = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
+                if (rootKey != null)
                 {
-                    RegistryKey keyProdk = localmachineKey.OpenSubKey("Installer\\Products", true);
-                    if (keyProdk != null)
+                    RegistryKey productsKey = rootKey.OpenSubKey("Installer\\Products", true);
+                    if (productsKey != null)
                     {
-                        CopyKey(keyProdk, "BD683D90B42318E4D812A51F34E36D00", "BD683D90B42318E4D812A51F34E36D00_");
+                        CopyKey(productsKey, "BD683D90B42318E4D812A51F34E36D00", "BD683D90B42318E4D812A51F34E36D00_");
 
-                        keyProdk.DeleteSubKeyTree("BD683D90B42318E4D812A51F34E36D00");
-                        keyProdk.Close();
+                        productsKey.DeleteSubKeyTree("BD683D90B42318E4D812A51F34E36D00");
+                        productsKey.Close();
                     }
 
-                    localmachineKey.Close();
+                    rootKey.Close();
                 }
             }
 
-            Logger.log_info("End - " + bExit.ToString(), "CheckROGGamingCenterCoreIsExist", MethodBase.GetCurrentMethod().Name);
+            Logger.log_info("End - " + bExist.ToString(), "CheckROGGamingCenterCoreIsExist", MethodBase.GetCurrentMethod().Name);
         }
 
         public static Int32 InstallFlowProcess(Int32 VendorID, uint CommandLine, string path)
