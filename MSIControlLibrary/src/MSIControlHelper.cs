@@ -62,12 +62,12 @@ namespace BriveriaWin32API.MSIControlLibrary
             int VendorID = -1;
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0"))
             {
-                object ob = (key != null) ? key.GetValue("VendorIdentifier") : null;
-                if (ob != null && ob.ToString() == "GenuineIntel")
+                object vendor = (key != null) ? key.GetValue("VendorIdentifier") : null;
+                if (vendor != null && vendor.ToString() == "GenuineIntel")
                 {
                     VendorID = 0;
                 }
-                else if (ob != null && ob.ToString() == "AuthenticAMD")
+                else if (vendor != null && vendor.ToString() == "AuthenticAMD")
                 {
                     VendorID = 1;
                 }
